@@ -31,6 +31,7 @@ public class Service : System.Web.Services.WebService
     }
 
     //Overloaded to get all node data
+    [WebMethod(Description = "Get latest forward channel Data, at most 50 rows")]
     public OutputClass GetAllNodeData()
     {
         DBComponent objDB = new DBComponent();
@@ -46,6 +47,7 @@ public class Service : System.Web.Services.WebService
         return objOutputClass;
     }
 
+    [WebMethod(Description = "Store Data for an Adura lighting sensor")]
     public OutputClass UpdateAduraData(string SensorName, float kw, float mAmps, float RelayState, int Status, DateTime TimeStamp)
     {
         DBComponent objDB = new DBComponent();
