@@ -130,7 +130,7 @@ public class UploadService : System.Web.Services.WebService
 
 
             objCommon.DebugLog("Deleting the old node/repeater/nodemonitor data");
-            int intNumRows = objDB.DeleteOldData(objUploadInputClass.SiteID);
+            int intNumRows = objDB.DeleteOldData2(objUploadInputClass.SiteID);
             objCommon.DebugLog(intNumRows.ToString() + " Rows deleted from node/repeater/nodemonitor");
 
             objCommon.DebugLog("Start Uploading WPT_Nodes");
