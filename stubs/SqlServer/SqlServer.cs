@@ -48,6 +48,7 @@ class SqlServer
         while (true)
         {
             TcpClient client = listener.AcceptTcpClient();
+            client.NoDelay = true;
             new Thread(() => { try { new SqlServer(client.GetStream()).Serve(); } catch (IOException) { } finally { client.Close(); } }).Start();
         }
     }
@@ -85,6 +86,8 @@ class SqlServer
                         Rpc(r);
                     else if (type == 7)
                         BulkLoad(r);
+                    else if (type == 6)
+                        Done(0xFD, 0x20, 0, 0);
                 }
                 catch (Exception ex)
                 {
@@ -109,12 +112,18 @@ class SqlServer
     {
         byte[] data = reply.ToArray();
         reply.SetLength(0);
-        int offset = 0, packet = 1;
+        int offset = 0, number = 1;
         do
         {
             int length = Math.Min(4088, data.Length - offset);
-            stream.Write(new byte[] { 4, (byte)(offset + length == data.Length ? 1 : 0), (byte)((length + 8) >> 8), (byte)(length + 8), 0, 0, (byte)packet++, 0 }, 0, 8);
-            stream.Write(data, offset, length);
+            byte[] packet = new byte[length + 8];
+            packet[0] = 4;
+            packet[1] = (byte)(offset + length == data.Length ? 1 : 0);
+            packet[2] = (byte)((length + 8) >> 8);
+            packet[3] = (byte)(length + 8);
+            packet[6] = (byte)number++;
+            Array.Copy(data, offset, packet, 8, length);
+            stream.Write(packet, 0, packet.Length);
             offset += length;
         } while (offset < data.Length);
     }
@@ -285,8 +294,8 @@ class SqlServer
         }
         // SQLite numbers only an INTEGER PRIMARY KEY by itself: a trigger numbers an IDENTITY column.
         if (column != null)
-            new SqliteCommand(string.Format("CREATE TRIGGER [{0}_identity] AFTER INSERT ON {0} WHEN NEW.{1} IS NULL BEGIN UPDATE {0} SET {1} = (SELECT IFNULL(MAX({1}), 0) + 1 FROM {0}) WHERE rowid = NEW.rowid; END",
-                Regex.Match(sql, @"^CREATE\s+TABLE\s+(\S+?)\s*\(", I).Groups[1].Value, column), db).ExecuteNonQuery();
+            new SqliteCommand(string.Format("CREATE TRIGGER [{0}_identity] AFTER INSERT ON [{0}] WHEN NEW.{1} IS NULL BEGIN UPDATE [{0}] SET {1} = (SELECT IFNULL(MAX({1}), 0) + 1 FROM [{0}]) WHERE rowid = NEW.rowid; END",
+                ObjectName(Regex.Match(sql, @"^CREATE\s+TABLE\s+(\S+?)\s*\(", I).Groups[1].Value), column), db).ExecuteNonQuery();
     }
 
     SqliteCommand Command(string sql, Dictionary<string, object> parameters)
