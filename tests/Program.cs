@@ -37,6 +37,7 @@ public class Program : IDisposable
     public static readonly string ConnectionString = XDocument.Load(Path.Combine(Root, "src", "web.config"))
         .Descendants("add").First(e => (string)e.Attribute("name") == "WPTConnectionString").Attribute("connectionString").Value;
     public readonly Client Service = new Client("Service.asmx"), Upload = new Client("UploadService.asmx");
+    public readonly int FirstSiteID;
     readonly Process process;
 
     public Program()
@@ -47,7 +48,7 @@ public class Program : IDisposable
         start.EnvironmentVariables["WPT_DATABASE"] = database;
         process = Process.Start(start);
         for (int tries = 0; ; tries++)
-            try { Upload.GetSiteID(); break; }
+            try { FirstSiteID = Upload.GetSiteID(); break; }
             catch (Exception) when (tries < 120) { Thread.Sleep(500); }
     }
 

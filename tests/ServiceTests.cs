@@ -117,8 +117,8 @@ public class ServiceTests
     [Fact]
     public void GetSiteIDAnswersOneMoreThanTheHighestSiteID()
     {
-        int site = program.Upload.GetSiteID();
-        Assert.Equal(Convert.ToInt32(Program.Query("SELECT MAX(ID) FROM WPT_SiteSettings").Rows[0][0] is DBNull ? 0 : Program.Query("SELECT MAX(ID) FROM WPT_SiteSettings").Rows[0][0]) + 1, site);
+        Assert.Equal(1, program.FirstSiteID);
+        int site = UploadSite();
         program.Upload.UploadData(Input(site + 5, "Later"));
         Assert.Equal(site + 6, program.Upload.GetSiteID());
     }
