@@ -273,8 +273,8 @@ class SqlServer
             else if (Regex.IsMatch(statement, @"^INSERT\s+BULK\s", I))
                 bulkTable = ObjectName(Regex.Match(statement, @"^INSERT\s+BULK\s+([^\s(]+)", I).Groups[1].Value);
             else if (keyword == "EXEC" && Regex.IsMatch(statement, @"sp_tablecollations_100", I))
-                Execute("SELECT cid + 1 AS colid, name, NULL AS tds_collation_100, NULL AS collation_name FROM pragma_table_info('"
-                    + ObjectName(Regex.Match(statement, @"N'([^']*)'", I).Groups[1].Value) + "')", keyword, parameters, rpc);
+                Execute("SELECT cid + 1 AS colid, name, NULL AS tds_collation_100, NULL AS collation_name FROM pragma_table_info(@table)", keyword,
+                    new Dictionary<string, object> { { "@table", ObjectName(Regex.Match(statement, @"N'([^']*)'", I).Groups[1].Value) } }, rpc);
             else if (keyword != "ELSE")
                 Execute(Translate(statement), keyword, parameters, rpc);
         }
