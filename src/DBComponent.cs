@@ -77,18 +77,22 @@ public class DBComponent
     {
         GetWPTFwdChannelData();
         Database dbLittleFordbase = DatabaseFactory.CreateDatabase();
-        SqlBulkCopy objSqlBulkCopy = new SqlBulkCopy(connectionString);
-        objSqlBulkCopy.DestinationTableName = "WPT_Test";
-        objSqlBulkCopy.WriteToServer(dtFwdChanneldata);
+        using (SqlBulkCopy objSqlBulkCopy = new SqlBulkCopy(connectionString))
+        {
+            objSqlBulkCopy.DestinationTableName = "WPT_Test";
+            objSqlBulkCopy.WriteToServer(dtFwdChanneldata);
+        }
         return true;
     }
 
     public bool BulkUpload(DataTable dtInput, string strTableName)
     {
-        SqlBulkCopy objSqlBulkCopy = new SqlBulkCopy(connectionString);
-        objCommon.DebugLog("Entered in Bulkupload.");
-        objSqlBulkCopy.DestinationTableName = strTableName;
-        objSqlBulkCopy.WriteToServer(dtInput);
+        using (SqlBulkCopy objSqlBulkCopy = new SqlBulkCopy(connectionString))
+        {
+            objCommon.DebugLog("Entered in Bulkupload.");
+            objSqlBulkCopy.DestinationTableName = strTableName;
+            objSqlBulkCopy.WriteToServer(dtInput);
+        }
         
         return true;
     }

@@ -1,6 +1,8 @@
 using System;
 using System.Data;
+using System.Data.SqlClient;
 using System.Linq;
+using System.Net.NetworkInformation;
 using Xunit;
 
 [Collection("Program")]
@@ -53,6 +55,12 @@ public class ServiceTests
     static int Count(string table, int site)
     {
         return Convert.ToInt32(Program.Query("SELECT COUNT(*) FROM " + table + " WHERE SiteID = @p0", site).Rows[0][0]);
+    }
+
+    static int ConnectionsToTheDatabase()
+    {
+        int port = int.Parse(new SqlConnectionStringBuilder(Program.ConnectionString).DataSource.Split(',')[1]);
+        return IPGlobalProperties.GetIPGlobalProperties().GetActiveTcpConnections().Count(c => c.LocalEndPoint.Port == port && c.State == TcpState.Established);
     }
 
     [Fact]
@@ -127,6 +135,8 @@ public class ServiceTests
     public void UploadDataLoadsTheSiteAndItsTables()
     {
         int site = UploadSite();
+        // Each bulk copy hands its connection back to the pool: one stays open for the services, one for these tests' queries.
+        Assert.InRange(ConnectionsToTheDatabase(), 1, 2);
         DataRow settings = Program.Query("SELECT Name, LastUploadedTime FROM WPT_SiteSettings WHERE ID = @p0", site).Rows[0];
         Assert.Equal("Site " + site, settings["Name"]);
         Assert.IsType<DateTime>(settings["LastUploadedTime"]);
