@@ -86,15 +86,11 @@ public class Service : System.Web.Services.WebService
         DBComponent objDB = new DBComponent();
         OutputClass objOutputClass = new OutputClass();
         DateTime dtStart;
-        if (StartDate != "")        
-            DateTime.TryParse(StartDate, out dtStart);
-        else
+        if (!DateTime.TryParse(StartDate, out dtStart))
             return null;
 
         DateTime dtEnd;
-        if (EndDate != "")
-            DateTime.TryParse(EndDate, out dtEnd);
-        else
+        if (!DateTime.TryParse(EndDate, out dtEnd))
             return null;
 
         try
