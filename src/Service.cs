@@ -25,7 +25,7 @@ public class Service : System.Web.Services.WebService
         }
         catch (Exception exp)
         {
-            objOutputClass.ErrorMessage = "Internal Error. " + exp.Message.ToString();
+            objOutputClass.ErrorMessage = "Internal Error. " + exp.Message;
         }
         return objOutputClass;
     }
@@ -42,7 +42,7 @@ public class Service : System.Web.Services.WebService
         }
         catch (Exception exp)
         {
-            objOutputClass.ErrorMessage = "Internal Error. " + exp.Message.ToString();
+            objOutputClass.ErrorMessage = "Internal Error. " + exp.Message;
         }
         return objOutputClass;
     }
@@ -58,7 +58,7 @@ public class Service : System.Web.Services.WebService
         }
         catch (Exception exp)
         {
-            objOutputClass.ErrorMessage = "Internal Error. " + exp.Message.ToString();
+            objOutputClass.ErrorMessage = "Internal Error. " + exp.Message;
         }
         return objOutputClass;
     }
@@ -75,7 +75,7 @@ public class Service : System.Web.Services.WebService
         }
         catch (Exception exp)
         {
-            objOutputClass.ErrorMessage = "Internal Error. " + exp.Message.ToString();
+            objOutputClass.ErrorMessage = "Internal Error. " + exp.Message;
         }
         return objOutputClass;
     }
@@ -99,7 +99,7 @@ public class Service : System.Web.Services.WebService
         }
         catch (Exception exp)
         {
-            objOutputClass.ErrorMessage = "Internal Error. " + exp.Message.ToString();
+            objOutputClass.ErrorMessage = "Internal Error. " + exp.Message;
         }
         return objOutputClass;
 
